@@ -160,9 +160,9 @@ namespace Vlc.DotNet.Core
                     }
                 }
             }
-            // When the loop set nothing, a 2048x1024 output is still created, so MemoryRenderer is
+            // When no renderer exists yet, a 2048x1024 output is created, so MemoryRenderer is
             // not left null once playback has started.
-            if (!bInit)
+            if (mMemoryRenderer == null)
             {
                 InitOutputTextureSize(2048, 1024);
                 bInit = true;
@@ -261,7 +261,7 @@ namespace Vlc.DotNet.Core
         {
             mMediaPlayer.Navigate(navigateMode);
         }
-        public ISubTitlesManagement SubTitles { get; private set; }
+        public ISubTitlesManagement SubTitles { get { return mMediaPlayer.SubTitles; } }
         public IVideoManagement Video { get { return mMediaPlayer.Video;  } }
         public IAudioManagement Audio { get { return mMediaPlayer.Audio; } }
 
