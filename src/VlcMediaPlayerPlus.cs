@@ -124,7 +124,7 @@ namespace Vlc.DotNet.Core
             // Unsubscribing first stops a late Playing event from building a new renderer during
             // teardown.
             mMediaPlayer.Playing -= OnPlaying;
-            if (mMediaPlayer.IsPlaying())
+            if (mMediaPlayer.State != MediaStates.Stopped)
             {
                 // Playback is stopped before the renderer is disposed, so no frame arrives for a
                 // renderer that is being torn down.
