@@ -100,18 +100,24 @@ namespace Vlc.DotNet.Core
             // Ratio is taken before clamping so the height follows the clamped width. For
             // 8192x4096 with a 4096 limit, the ratio is 2.0, Width is 4096 and Height is min(4096,
             // 2048) = 2048. A source narrower than the limit keeps its own size, because the min
-            // caps Height at the source height.
+            // caps Height at the source height. A Height over its limit is capped in turn, and
+            // the width follows it.
             float ratio = width * 1f / height;
             Width = Math.Min(width, SUPPORT_MAX_WIDTH);
             Height = Math.Min(height, (int)(Width / ratio));
+            if (Height > SUPPORT_MAX_HEIGHT)
+            {
+                Height = SUPPORT_MAX_HEIGHT;
+                Width = (int)(Height * ratio);
+            }
             mMemoryRenderer = new MemoryRenderer(mMediaPlayer.Manager, mMediaPlayer.VlcMediaPlayerInstance, Width, Height);
             mMemoryRenderer.SetFormat(new BitmapFormat(Width, Height, ChromaType.RV24));
             mMemoryRenderer.SetCallback(OnNewFrameCallback);
         }
 
         /// <summary>
-        /// Setting the flag makes OnPlaying skip sizing from the video track. The width limit from
-        /// the constructor still applies to the size given here.
+        /// Setting the flag makes OnPlaying skip sizing from the video track. The limits from the
+        /// constructor still apply to the size given here.
         /// </summary>
         public void SetFixedTextureSize(int width, int height)
         {
@@ -256,7 +262,7 @@ namespace Vlc.DotNet.Core
         public float Rate { get { return mMediaPlayer.Rate; } set { mMediaPlayer.Rate = value; } }
         public Vlc.DotNet.Core.Interops.Signatures.MediaStates State { get { return mMediaPlayer.State; } }
         public float FramesPerSecond { get { return mMediaPlayer.FramesPerSecond; } }
-        public bool IsSeekable { get { return mMediaPlayer.IsPausable(); } }
+        public bool IsSeekable { get { return mMediaPlayer.IsSeekable; } }
         public void Navigate(NavigateModes navigateMode)
         {
             mMediaPlayer.Navigate(navigateMode);

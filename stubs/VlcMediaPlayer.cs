@@ -110,6 +110,7 @@ namespace Vlc.DotNet.Core
         public void Stop() { mPlayer.Stop(); }
         public bool IsPlaying() { return mPlayer.IsPlaying; }
         public bool IsPausable() { return mPlayer.CanPause; }
+        public bool IsSeekable { get { return mPlayer.IsSeekable; } }
         public void NextFrame() { mPlayer.NextFrame(); }
         public void Navigate(NavigateModes navigateMode) { mPlayer.Navigate((uint)navigateMode); }
 

@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using Vlc.DotNet.Core;
@@ -82,6 +84,19 @@ public class VlcMediaPlayerWraperTests
     }
 
     [Fact]
+    public void PortraitFramesAreCappedToMaxHeightWithTheRatioKept()
+    {
+        var player = new VlcMediaPlayerWraper(null, 64, 32);
+        int width = 0, height = 0;
+        player.FrameChanged = (w, h, s, buffer) => { width = w; height = h; };
+
+        PlayToEnd(player, WriteVideo(32, 64, 10, 128, 128, 128));
+
+        Assert.Equal(new[] { 16, 32 }, new[] { width, height });
+        player.Dispose();
+    }
+
+    [Fact]
     public void FixedTextureSizeSetBeforePlayIsKept()
     {
         var player = new VlcMediaPlayerWraper(null);
@@ -132,6 +147,37 @@ public class VlcMediaPlayerWraperTests
         player.Stop();
         Assert.Equal(MediaStates.Stopped, player.State);
         player.Dispose();
+    }
+
+    [Fact]
+    public void StreamThatCanPauseButNotSeekIsNotSeekable()
+    {
+        // Served over HTTP with no length or ranges, the sound can be paused but not sought.
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        byte[] sound = File.ReadAllBytes(WriteSound().FullName);
+        new Thread(() =>
+        {
+            using (var client = listener.AcceptTcpClient())
+            {
+                var stream = client.GetStream();
+                stream.Read(new byte[4096], 0, 4096);
+                byte[] header = Encoding.ASCII.GetBytes("HTTP/1.0 200 OK\r\n\r\n");
+                stream.Write(header, 0, header.Length);
+                stream.Write(sound, 0, sound.Length);
+            }
+        }).Start();
+        var player = new VlcMediaPlayerWraper(null);
+        var playing = new ManualResetEventSlim();
+        player.RegisterPlayingEvent((s, e) => playing.Set());
+        player.SetMedia(new Uri("http://" + listener.LocalEndpoint + "/"));
+        player.Play();
+        Assert.True(playing.Wait(Timeout));
+
+        Assert.True(player.IsPausable());
+        Assert.False(player.IsSeekable);
+        player.Dispose();
+        listener.Stop();
     }
 
     [Fact]
