@@ -52,8 +52,7 @@ namespace Vlc.DotNet.Core
 
         public override bool Equals(object obj)
         {
-            PixelData pixelData = (PixelData)obj;
-            return (this == pixelData);
+            return (this == (PixelData)obj);
         }
     }
 
@@ -141,7 +140,7 @@ namespace Vlc.DotNet.Core
             mMediaPlayer.Dispose();
         }
 
-        void OnPlaying(object sender, Vlc.DotNet.Core.VlcMediaPlayerPlayingEventArgs e)
+        void OnPlaying(object sender, VlcMediaPlayerPlayingEventArgs e)
         {
             // Playing can be raised again after a pause or resume, and this flag keeps the
             // renderer from being rebuilt each time.
@@ -151,17 +150,16 @@ namespace Vlc.DotNet.Core
             MediaTrackInfosStructure[] tracks = mMediaPlayer.GetMedia().TracksInformations;
             foreach (var track in tracks)
             {
-                MediaTrackInfosStructure trackItem = (MediaTrackInfosStructure)track;
-                if (trackItem.Type == MediaTrackTypes.Audio)
+                if (track.Type == MediaTrackTypes.Audio)
                     continue;
 
                 // With several video tracks, each one re-initializes the output, so the last video
                 // track's size is the one kept.
-                if (trackItem.Type == MediaTrackTypes.Video)
+                if (track.Type == MediaTrackTypes.Video)
                 {
                     if (!mFixedTextureSize)
                     {
-                        InitOutputTextureSize((int)trackItem.Video.Width, (int)trackItem.Video.Height);
+                        InitOutputTextureSize((int)track.Video.Width, (int)track.Video.Height);
                         bInit = true;
                     }
                 }
@@ -260,7 +258,7 @@ namespace Vlc.DotNet.Core
         public bool CouldPlay { get { return mMediaPlayer.CouldPlay; } }
         public IChapterManagement Chapters { get { return mMediaPlayer.Chapters; } }
         public float Rate { get { return mMediaPlayer.Rate; } set { mMediaPlayer.Rate = value; } }
-        public Vlc.DotNet.Core.Interops.Signatures.MediaStates State { get { return mMediaPlayer.State; } }
+        public MediaStates State { get { return mMediaPlayer.State; } }
         public float FramesPerSecond { get { return mMediaPlayer.FramesPerSecond; } }
         public bool IsSeekable { get { return mMediaPlayer.IsSeekable; } }
         public void Navigate(NavigateModes navigateMode)
